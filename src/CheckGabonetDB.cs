@@ -30,13 +30,12 @@ namespace CheckGabonetDB
 			}
 
 			bool connectToDBResult = connectToDB();
+			bool connectSAResult = connectToDBSA();
 
-			if (!connectToDBResult)
+			if (!connectSAResult)
 			{
 				return "Błąd: połączenie SA z bazą danych nie powiodło się";
 			}
-
-			bool connectSAResult = connectToDBSA();
 
 			if (!connectToDBResult && !connectSAResult)
 			{

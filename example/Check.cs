@@ -1,0 +1,2 @@
+#:project ../src/CheckGabonetDB.csproj
+Console.WriteLine(new CheckGabonetDB.CheckGabonetInstall().GetResult());
