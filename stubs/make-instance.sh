@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 password=$(grep -o 'User ID=sa;Password=[^;]*' src/CheckGabonetDB.cs | cut -d= -f3)
-pg_lsclusters -h | awk '$2 == "gabinet"' | grep -q . || pg_createcluster "$(ls /usr/lib/postgresql | sort -n | tail -1)" gabinet
+[ -n "$(pg_lsclusters -h | awk '$2 == "gabinet"')" ] || pg_createcluster "$(ls /usr/lib/postgresql | sort -n | tail -1)" gabinet
 read -r version name port status rest < <(pg_lsclusters -h | awk '$2 == "gabinet"')
 [ "$status" = online ] || pg_ctlcluster "$version" gabinet start
 psql() { runuser -u postgres -- psql -p "$port" -v ON_ERROR_STOP=1 -qtA "$@"; }

@@ -1,7 +1,6 @@
 using System;
 using System.Data.SqlClient;
 using System.Diagnostics;
-using CheckGabonetDB;
 using Xunit;
 
 namespace CheckGabonetDB.Tests
