@@ -9,7 +9,7 @@ namespace CheckGabonetDB
 	{
 		private static string _serviceName = "MSSQL$GABINET";
 		public static string CONNECTION_STRING = "Data Source=localhost\\Gabinet;Initial Catalog=master;Integrated Security=SSPI;Connect Timeout=10";
-		public static string CONNECTION_STRING_SA = "Data Source=localhost\\Gabinet;Initial Catalog=master;User ID=sa;Password=<password>;Connect Timeout=10";			   
+		public static string CONNECTION_STRING_SA = "Data Source=localhost\\Gabinet;Initial Catalog=master;User ID=sa;Password=" + Environment.GetEnvironmentVariable("GABINET_SA_PASSWORD") + ";Connect Timeout=10";			   
 
 		public CheckGabonetInstall()
 		{					  
