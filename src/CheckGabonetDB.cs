@@ -77,7 +77,6 @@ namespace CheckGabonetDB
 			var sc = new ServiceController(_serviceName);
 			try
 			{
-				var status = sc.Status;
 				return sc.Status;
 			}
 			catch (Exception)
