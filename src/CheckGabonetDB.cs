@@ -63,7 +63,7 @@ namespace CheckGabonetDB
 				return "Błąd: brak bazy leków";
 			}
 
-			bool dbAdminUserResult = getCredentials();
+			bool dbAdminUserResult = existsDBAdminUser();
 			if (!dbAdminUserResult)
 			{
 				return "Błąd: brak konta administracyjnego w bazie danych.";
@@ -188,7 +188,7 @@ namespace CheckGabonetDB
 			}
 		}
 
-		private static bool getCredentials()
+		private static bool existsDBAdminUser()
 		{
 			SqlConnection conn = null;
 
