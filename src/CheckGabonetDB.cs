@@ -19,7 +19,6 @@ namespace CheckGabonetDB
 			return loadData();
 		}			  
 
-		private static bool _contentLoaded;
 		private static string _correctConnection;
 
 		static string loadData()
